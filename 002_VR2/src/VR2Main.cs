@@ -424,7 +424,7 @@ namespace VR2
             else if (addr.Contains("sip:")) {
                 // For SIP addresses only the user part of the URI is tested. An address without
                 // '@' yields an empty string here.
-                resultS = GTAPIASM.GTAPIEnv.GetSIPAddressInfo(1, addr);
+                resultS = GetSIPAddressInfo(1, addr);
             }
             else if (addr.IndexOf("DCS Line ") == 0) {
                 // 9 is the length of the "DCS Line " prefix. The line number after it is what gets
@@ -554,11 +554,11 @@ namespace VR2
             // A SIP caller or callee replaces the key with its URI user part. This overrides the
             // "PBX" rule above.
             if (CallerID.Contains("sip:")) {
-                testKey1 = GTAPIASM.GTAPIEnv.GetSIPAddressInfo(1, CallerID);
+                testKey1 = GetSIPAddressInfo(1, CallerID);
             }
 
             if (CalleeID.Contains("sip:")) {
-                testKey2 = GTAPIASM.GTAPIEnv.GetSIPAddressInfo(1, CalleeID);
+                testKey2 = GetSIPAddressInfo(1, CalleeID);
             }
             
             VRAPIEnv.Log(4, "CorrectTAPICallInfo keyInfo1: " + testKey1 + " keyInfo2: " + testKey2);
@@ -1048,8 +1048,8 @@ namespace VR2
                     if (wrapCommand) {
                         startInfo.Arguments = "\"" +
                             this.NotifyRecordingScript + "\" \"" +
-                            ArgSafe(GTAPIASM.GTAPIEnv.GetSIPAddressInfo(1, chan.CallerID)) + "\" \"" +
-			                ArgSafe(GTAPIASM.GTAPIEnv.GetSIPAddressInfo(1, chan.CalleeID)) + "\" \"" +
+                            ArgSafe(GetSIPAddressInfo(1, chan.CallerID)) + "\" \"" +
+			                ArgSafe(GetSIPAddressInfo(1, chan.CalleeID)) + "\" \"" +
                             chan.ConnectTime.ToString("yyyy-MM-dd HH:mm:ss") + "\" \"" +
                             chan.EndTime.ToString("yyyy-MM-dd HH:mm:ss") + "\" \"" +
                             chan.AudioFile + "\" \"" +
@@ -1057,8 +1057,8 @@ namespace VR2
                     }
                     else {
                         startInfo.Arguments = "\"" +
-                            ArgSafe(GTAPIASM.GTAPIEnv.GetSIPAddressInfo(1, chan.CallerID)) + "\" \"" +
-			                ArgSafe(GTAPIASM.GTAPIEnv.GetSIPAddressInfo(1, chan.CalleeID)) + "\" \"" +
+                            ArgSafe(GetSIPAddressInfo(1, chan.CallerID)) + "\" \"" +
+			                ArgSafe(GetSIPAddressInfo(1, chan.CalleeID)) + "\" \"" +
                             chan.ConnectTime.ToString("yyyy-MM-dd HH:mm:ss") + "\" \"" +
                             chan.EndTime.ToString("yyyy-MM-dd HH:mm:ss") + "\" \"" +
                             chan.AudioFile + "\" \"" +
