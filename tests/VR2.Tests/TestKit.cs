@@ -93,7 +93,8 @@ namespace VR2.Tests
         {
             if (Client != null) Client.Disconnect();
             if (Main != null) Main.Stop();
-            GC.KeepAlive(Main);
+            // its finalizer would clear the static MainObj of a later test's recorder
+            if (Main != null) GC.SuppressFinalize(Main);
         }
     }
 }
