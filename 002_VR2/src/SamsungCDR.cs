@@ -122,10 +122,12 @@ namespace VR2
             }
             VRAPIASM.VRAPIEnv.Log(4, "SamsungCDRProcess connected to " + sp.SamsungPBXIPAddr + ":" + sp.SamsungPBXPort);
             byte[] tmpbuf = new byte[4096];
+            string rest = string.Empty;
             NetworkStream stream = sp.tcpclient.GetStream();
-            // Connected only reflects the last socket operation, so a peer that closed quietly can
-            // keep this loop polling.
-            while ((!sp.isExiting) && sp.tcpclient.Connected)
+            // Connected only reflects the last socket operation, so a socket that is readable with
+            // no data available tells that the peer has closed: the loop ends and
+            // EverySecondProcess restarts the worker.
+            while ((!sp.isExiting) && sp.tcpclient.Connected && !(sp.tcpclient.Client.Poll(0, SelectMode.SelectRead) && !stream.DataAvailable))
             {
                 // Polling DataAvailable with a 200 ms sleep keeps Read from blocking, so
                 // StopProcess can always end the loop.
@@ -136,13 +138,16 @@ namespace VR2
                     {
                         Int32 l = stream.Read(tmpbuf, 0, tmpbuf.Length);
 
-                        str = System.Text.Encoding.ASCII.GetString(tmpbuf, 0, l);
+                        str = rest + System.Text.Encoding.ASCII.GetString(tmpbuf, 0, l);
                         VRAPIASM.VRAPIEnv.Log(4, "Samsung cdr:[" + str + "]");
 
-                        // A read can end mid-record; each chunk is split on its own, so a record
-                        // spanning two reads arrives as two fragments. Splitting on both CR and LN
-                        // leaves empty strings between CRLF pairs, which the length check skips.
+                        // A read can end mid-record; the text after the last line break is kept
+                        // and put before the next read, so a record spanning two reads is parsed
+                        // whole. Splitting on both CR and LN leaves empty strings between CRLF
+                        // pairs, which the length check skips.
                         string[] sp_events = (str.Split(new char[2] { '\r', '\n' }));
+                        rest = sp_events[sp_events.Length - 1];
+                        sp_events[sp_events.Length - 1] = string.Empty;
                         foreach (string s in sp_events)
                         {
                             if (s.Length > 0)

@@ -379,7 +379,7 @@ namespace VR2
             int index2 = 0;
 
             // The loop stops as soon as either string is used up. The check after the loop then
-            // requires both to be fully consumed.
+            // requires both to be fully consumed, or the pattern to have only a trailing '*' left.
             for (index2 = 0; index2 < s1.Length && index1 < pattern.Length; index2++) {
                 if (pattern[index1] == '*') {
                     // When '*' is not the last pattern character, the input index still advances
@@ -400,10 +400,9 @@ namespace VR2
                 }
             }
 
-            // A pattern ending in "*" that is reached only after the input is exhausted fails
-            // here, because the pattern is not fully consumed. Example: "12*" against "12" returns
-            // false.
-            if (index2 == s1.Length && index1 == pattern.Length) {
+            // A trailing '*' reached only after the input is exhausted matches the empty rest.
+            // Example: "12*" against "12" returns true.
+            if (index2 == s1.Length && (index1 == pattern.Length || pattern.Substring(index1) == "*")) {
                 return true;
             }
 
@@ -473,8 +472,9 @@ namespace VR2
 
                             // The first character of FG selects the case. 'I' or 'A' gives an
                             // incoming call (direction 0, caller becomes CLIP_NUMBER). 'O' gives
-                            // an outgoing call (direction 1, callee becomes DIALED_DIGIT). An
-                            // empty FG string throws IndexOutOfRangeException here.
+                            // an outgoing call (direction 1, callee becomes DIALED_DIGIT). A record
+                            // with an empty FG cannot correct a call and is skipped.
+                            if (cdr.FG.Length == 0) continue;
                             if ((cdr.FG[0] == 'I') || (cdr.FG[0] == 'A')) {
                                 if (cdr.EXT == CallerID) {
                                     CallerID = cdr.CLIP_NUMBER;
@@ -569,9 +569,8 @@ namespace VR2
                 return matchedFound;
             }
 
-            // This looks for a configured RTP extension with the key number. The loop stops once
-            // the callee side is found. A caller entry found later in the array is then not picked
-            // up.
+            // This looks for the configured RTP extensions with the key numbers, one for the caller
+            // side and one for the callee side, wherever they are in the array.
             if (RTPExten != null) {
                 foreach (RTPPBXExten rtpe in RTPExten) {
                     if (rtpe.Number == testKey1) {
@@ -579,7 +578,6 @@ namespace VR2
                     }
                     else if (rtpe.Number == testKey2) {
                         calleeExten = rtpe;
-                        break;
                     }
                 }
             }
