@@ -127,7 +127,8 @@ namespace VR2
             // Connected only reflects the last socket operation, so a socket that is readable with
             // no data available tells that the peer has closed: the loop ends and
             // EverySecondProcess restarts the worker.
-            while ((!sp.isExiting) && sp.tcpclient.Connected && !(sp.tcpclient.Client.Poll(0, SelectMode.SelectRead) && !stream.DataAvailable))
+            while ((!sp.isExiting) && sp.tcpclient.Connected
+                && !(sp.tcpclient.Client.Poll(0, SelectMode.SelectRead) && !stream.DataAvailable))
             {
                 // Polling DataAvailable with a 200 ms sleep keeps Read from blocking, so
                 // StopProcess can always end the loop.

@@ -22,9 +22,6 @@ namespace VR2.Tests
         public SamsungCdrTests()
         {
             feed.Start();
-            // a collected earlier recorder's finalizer clears VR2Main.MainObj: let it run before this one starts
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
             r = new Recorder("<SamsungCDR><ServerIPAddr>127.0.0.1</ServerIPAddr><ServerPort>" +
                 ((IPEndPoint)feed.LocalEndpoint).Port + "</ServerPort></SamsungCDR>").Start();
             pbx = Accept();

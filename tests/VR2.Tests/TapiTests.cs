@@ -15,9 +15,6 @@ namespace VR2.Tests
 
         public TapiTests()
         {
-            // a collected earlier recorder's finalizer clears VR2Main.MainObj: let it run before this one starts
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
             r = new Recorder("<TAPI><MonitorLines>Line A;</MonitorLines></TAPI>").Start();
         }
 
