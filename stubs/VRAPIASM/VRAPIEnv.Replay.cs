@@ -158,8 +158,8 @@ namespace VRAPIASM
             }
             else if (c == null)
             {
-                int ch = Array.IndexOf(chanStatus, 0);
                 if (!line.StartsWith("INVITE ")) return;
+                int ch = Array.IndexOf(chanStatus, 0);
                 if (ch < 0) { Log(1, "VRAPIEnv: no free channel for call " + id); return; }
                 c = calls[id] = new Call { Ch = ch, Id = id, UniqueID = Guid.NewGuid().ToString("N"), CallerIP = src, CalleeIP = dst, Caller = Header(msg, "From", "f"),
                     Callee = Header(msg, "To", "t"), Uri = line.Split(' ')[1], Contact = Header(msg, "Contact", "m"), Start = Now(), T0 = ts };
