@@ -19,7 +19,7 @@ namespace VRAPIASM
             public string Id, UniqueID, File, CallerIP, CalleeIP, Caller, Callee, Uri, Contact, Dtmf = "";
             public string CallerMedia, CalleeMedia, CallerPT = "", CalleePT = "";
             public uint Start, Connect;
-            public double T0;
+            public double T0, A0 = -1;
             public long LastDtmf = -1;
             public FileStream Wav;
         }
@@ -225,13 +225,19 @@ namespace VRAPIASM
                 c.Wav = new FileStream(c.File, FileMode.Create);
                 WavHeader(c.Wav, 0);
             }
+            // both directions are mixed: each packet goes at its time since the call's first audio
+            if (c.A0 < 0) c.A0 = ts;
+            long pos = 44 + 2 * (long)Math.Round((ts - c.A0) * 8000);
             byte[] pcm = new byte[len * 2];
+            if (pos < c.Wav.Length) { c.Wav.Position = pos; c.Wav.Read(pcm, 0, pcm.Length); }
             for (int i = 0; i < len; i++)
             {
-                short s = pt == 0 ? Ulaw(p[h + i]) : Alaw(p[h + i]);
+                int s = (short)(pcm[2 * i] | pcm[2 * i + 1] << 8) + (pt == 0 ? Ulaw(p[h + i]) : Alaw(p[h + i]));
+                s = Math.Max(short.MinValue, Math.Min(short.MaxValue, s));
                 pcm[2 * i] = (byte)s;
                 pcm[2 * i + 1] = (byte)(s >> 8);
             }
+            c.Wav.Position = pos;
             c.Wav.Write(pcm, 0, pcm.Length);
             c.Codec = pt;
         }

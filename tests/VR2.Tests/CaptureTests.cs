@@ -86,9 +86,6 @@ namespace VR2.Tests
 
         static Recorder Start(Pcap pcap)
         {
-            // an earlier VR2Main's finalizer would clear the new one's MainObj
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
             return new Recorder("<AudioFileName>caller-called-randnum.wav</AudioFileName><VoIP><NIC>" + pcap.Save() + "</NIC></VoIP>").Start();
         }
 
@@ -108,7 +105,7 @@ namespace VR2.Tests
                 Assert.NotNull(r.Client.WaitFor("CallConnected 0|<sip:1001@10.0.0.1>;tag=1|<sip:2002@10.0.0.2>|" + file + "|0"));
                 Assert.NotNull(r.Client.WaitFor("CallDTMF 0|5|5"));
                 Assert.Equal("CallIdle 0|<sip:1001@10.0.0.1>;tag=1|<sip:2002@10.0.0.2>|" + file + "|200|0|5", r.Client.WaitFor("CallIdle "));
-                Assert.Equal(44 + 2 * 50 * 320, new FileInfo(file).Length);
+                Assert.Equal(44 + 50 * 320, new FileInfo(file).Length);
                 XmlDocument xml = new XmlDocument();
                 xml.Load(file.Replace(".wav", ".xml"));
                 Assert.Equal(file, xml.SelectSingleNode("/CALL/RECORD/PATH").InnerText);
@@ -132,7 +129,7 @@ namespace VR2.Tests
 
                 Assert.Equal("407", Field(r.Client.WaitFor("CallIdle 0|<sip:1003"), 4));
 
-                // StopRecording during a call leaves less than the call's 2 s each way
+                // StopRecording during a call leaves less than the call's 2 s
                 Assert.NotNull(r.Client.WaitFor("CallConnected 0|<sip:1002"));
                 Thread.Sleep(300);
                 r.Client.StopRecording(0);
