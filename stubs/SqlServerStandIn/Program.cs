@@ -53,6 +53,8 @@ namespace SqlServerStandIn
                     BinaryWriter w = new BinaryWriter(o);
                     if (type == 0x12) w.Write(PreLogin);
                     else if (type == 0x10) {
+                        // LOGIN7: the database name's offset and length are at 68 and 70; answered with
+                        // ENVCHANGE database and collation, LOGINACK for TDS 7.4 and DONE
                         string name = Encoding.Unicode.GetString(msg, BitConverter.ToUInt16(msg, 68), BitConverter.ToUInt16(msg, 70) * 2);
                         if (name.Length == 0) name = "master";
                         db = new SqliteConnection("Data Source=" + Path.Combine(folder, name + ".db"));
@@ -62,8 +64,10 @@ namespace SqlServerStandIn
                         Token(w, 0xAD, t => { t.Write((byte)1); t.Write(new byte[] { 0x74, 0, 0, 4 }); BVarChar(t, "SqlServerStandIn"); t.Write(new byte[] { 11, 0, 0, 0 }); });
                         Done(w, 0, 0, 0);
                     }
+                    // SQL batch: the text follows ALL_HEADERS, whose first 4 bytes are its length
                     else if (type == 0x01) Run(w, db, Encoding.Unicode.GetString(msg, BitConverter.ToInt32(msg, 0), msg.Length - BitConverter.ToInt32(msg, 0)), new List<SqliteParameter>());
                     else if (type == 0x03) Rpc(w, db, msg);
+                    // attention (cancel)
                     else if (type == 0x06) Done(w, 0x20, 0, 0);
                     Send(s, o.ToArray());
                 }
