@@ -88,7 +88,7 @@ namespace VR2
 
             Process MP3Convert_Process = Process.Start(new ProcessStartInfo()
             {
-                FileName = "\"" + lamePath + "\"",
+                FileName = lamePath,
                 Arguments = lameCommand,
                 WindowStyle = ProcessWindowStyle.Minimized
             });
@@ -219,9 +219,9 @@ namespace VR2
                         ProcessStartInfo psInfo = new ProcessStartInfo();
 
                         if (pw.type == 1)
-                            psInfo.FileName = "\"" + System.Windows.Forms.Application.StartupPath + "\\lame.exe\"";
+                            psInfo.FileName = System.Windows.Forms.Application.StartupPath + "\\lame.exe";
                         else if (pw.type == 2)
-                            psInfo.FileName = "\"" + System.Windows.Forms.Application.StartupPath + "\\sox.exe\"";
+                            psInfo.FileName = System.Windows.Forms.Application.StartupPath + "\\sox.exe";
 
                         psInfo.Arguments = processCommand;
                         psInfo.WindowStyle = ProcessWindowStyle.Minimized;

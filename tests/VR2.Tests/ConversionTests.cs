@@ -1,0 +1,119 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using VRAPIASM;
+using Xunit;
+
+namespace VR2.Tests
+{
+    public class ConversionTests
+    {
+        /// <summary>Writes one second of a 440 Hz tone as 8 kHz 16-bit PCM WAV, and its call XML.</summary>
+        public static string WriteCall(string dir)
+        {
+            string wav = Path.Combine(dir, "call.wav");
+            using (BinaryWriter w = new BinaryWriter(File.Create(wav)))
+            {
+                w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + 16000); w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+                w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16);
+                w.Write(Encoding.ASCII.GetBytes("data")); w.Write(16000);
+                for (int i = 0; i < 8000; i++) w.Write((short)(8000 * Math.Sin(i * 2 * Math.PI * 440 / 8000)));
+            }
+            File.WriteAllText(Path.Combine(dir, "call.xml"), "<CALL><RECORD><PATH>" + wav + "</PATH></RECORD></CALL>");
+            return wav;
+        }
+
+        /// <summary>Starts r once earlier recorders are finalized (a VR2Main's finalizer clears MainObj).</summary>
+        public static Recorder Start(Recorder r)
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            return r.Start();
+        }
+
+        /// <summary>Raises the capture layer's idle callback for a connected call recorded in wav.</summary>
+        public static void EndCall(string wav)
+        {
+            uint now = (uint)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            VRAPIEnv.CallIdle(0, "10.0.0.1", "Alice<sip:1001@10.0.0.1>", "10.0.0.2", "Bob<sip:1002@10.0.0.2>", now - 65, now - 61, now, "uid-1", wav, 1, 200, 0, "12#", 0);
+        }
+
+        public static bool Until(Func<bool> done, int seconds = 20)
+        {
+            for (int i = 0; i < seconds * 10 && !done(); i++) Thread.Sleep(100);
+            return done();
+        }
+
+        /// <summary>Puts lame.exe and sox.exe where the converter starts them, runs a call and returns its wav.</summary>
+        static string Convert(Recorder r, string missingTool = null)
+        {
+            string bin = Path.GetDirectoryName(new Uri(typeof(ConversionTests).Assembly.CodeBase).LocalPath);
+            foreach (string exe in new[] { "lame.exe", "sox.exe" })
+                File.Copy(Path.Combine(bin, exe), Path.Combine(Application.StartupPath, exe), true);
+            if (missingTool != null) File.Delete(Path.Combine(Application.StartupPath, missingTool));
+            Start(r);
+            string wav = WriteCall(r.Dir);
+            EndCall(wav);
+            return wav;
+        }
+
+        static string XmlPath(Recorder r)
+        {
+            return File.ReadAllText(Path.Combine(r.Dir, "call.xml"));
+        }
+
+        [Fact]
+        public void Mp3ByLameReplacesWavAndXmlNamesIt()
+        {
+            using (Recorder r = new Recorder("<AudioFileFormat>1</AudioFileFormat>"))
+            {
+                string wav = Convert(r), mp3 = Path.Combine(r.Dir, "call.mp3");
+                Assert.True(Until(() => XmlPath(r).Contains(mp3)));
+                Assert.False(File.Exists(wav));
+                Assert.Contains("LAME", Encoding.ASCII.GetString(File.ReadAllBytes(mp3)));
+            }
+        }
+
+        [Fact]
+        public void GsmBySoxReplacesWav()
+        {
+            using (Recorder r = new Recorder("<AudioFileFormat>2</AudioFileFormat>"))
+            {
+                string wav = Convert(r), gsm = Path.Combine(r.Dir, "call_gsm.wav");
+                Assert.True(Until(() => XmlPath(r).Contains(gsm)));
+                Assert.False(File.Exists(wav));
+                Assert.Equal(0x31, BitConverter.ToInt16(File.ReadAllBytes(gsm), 20));
+            }
+        }
+
+        [Fact]
+        public void EncryptLeavesOnlyEncodedCopy()
+        {
+            using (Recorder r = new Recorder("<EncryptAudioFile>1</EncryptAudioFile>"))
+            {
+                string wav = Convert(r), wzp = Path.Combine(r.Dir, "call.wzp");
+                byte[] original = File.ReadAllBytes(wav);
+                Assert.True(Until(() => XmlPath(r).Contains(wzp)));
+                Assert.False(File.Exists(wav));
+                Assert.Equal(original.Length, File.ReadAllBytes(wzp).Length);
+                Assert.False(original.SequenceEqual(File.ReadAllBytes(wzp)));
+            }
+        }
+
+        [Fact]
+        public void ConversionThatCannotStartKeepsWav()
+        {
+            using (Recorder r = new Recorder("<AudioFileFormat>2</AudioFileFormat>"))
+            {
+                string wav = Convert(r, "sox.exe"), log = Path.Combine(r.Dir, "vr2.log");
+                Assert.True(Until(() => File.ReadAllText(log).Contains("Win32Exception")));
+                Assert.True(File.Exists(wav));
+                Assert.Contains(wav, XmlPath(r));
+                Assert.False(File.Exists(Path.Combine(r.Dir, "call_gsm.wav")));
+            }
+        }
+    }
+}
