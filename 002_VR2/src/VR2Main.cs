@@ -797,9 +797,7 @@ namespace VR2
 
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(destinationUrl);
 
-            // XmlDocument.ToString returns the type name, not the XML text. The bytes sent are
-            // that name.
-            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(Sendingxml.ToString());
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(Sendingxml.OuterXml);
 
             // Set the ContentType property of the WebRequest.
 

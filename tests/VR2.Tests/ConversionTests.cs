@@ -6,10 +6,12 @@ using System.Threading;
 using System.Windows.Forms;
 using VRAPIASM;
 using Xunit;
+using static VR2.Tests.Call;
 
 namespace VR2.Tests
 {
-    public class ConversionTests
+    /// <summary>A recorded call as the capture layer ends it, for the conversion and notification tests.</summary>
+    public static class Call
     {
         /// <summary>Writes one second of a 440 Hz tone as 8 kHz 16-bit PCM WAV, and its call XML.</summary>
         public static string WriteCall(string dir)
@@ -41,12 +43,15 @@ namespace VR2.Tests
             VRAPIEnv.CallIdle(0, "10.0.0.1", "Alice<sip:1001@10.0.0.1>", "10.0.0.2", "Bob<sip:1002@10.0.0.2>", now - 65, now - 61, now, "uid-1", wav, 1, 200, 0, "12#", 0);
         }
 
-        public static bool Until(Func<bool> done, int seconds = 20)
+        public static bool Until(Func<bool> done)
         {
-            for (int i = 0; i < seconds * 10 && !done(); i++) Thread.Sleep(100);
+            for (int i = 0; i < 200 && !done(); i++) Thread.Sleep(100);
             return done();
         }
+    }
 
+    public class ConversionTests
+    {
         /// <summary>Puts lame.exe and sox.exe where the converter starts them, runs a call and returns its wav.</summary>
         static string Convert(Recorder r, string missingTool = null)
         {
@@ -60,7 +65,7 @@ namespace VR2.Tests
             return wav;
         }
 
-        static string XmlPath(Recorder r)
+        static string XmlText(Recorder r)
         {
             return File.ReadAllText(Path.Combine(r.Dir, "call.xml"));
         }
@@ -71,7 +76,7 @@ namespace VR2.Tests
             using (Recorder r = new Recorder("<AudioFileFormat>1</AudioFileFormat>"))
             {
                 string wav = Convert(r), mp3 = Path.Combine(r.Dir, "call.mp3");
-                Assert.True(Until(() => XmlPath(r).Contains(mp3)));
+                Assert.True(Until(() => XmlText(r).Contains(mp3)));
                 Assert.False(File.Exists(wav));
                 Assert.Contains("LAME", Encoding.ASCII.GetString(File.ReadAllBytes(mp3)));
             }
@@ -83,7 +88,7 @@ namespace VR2.Tests
             using (Recorder r = new Recorder("<AudioFileFormat>2</AudioFileFormat>"))
             {
                 string wav = Convert(r), gsm = Path.Combine(r.Dir, "call_gsm.wav");
-                Assert.True(Until(() => XmlPath(r).Contains(gsm)));
+                Assert.True(Until(() => XmlText(r).Contains(gsm)));
                 Assert.False(File.Exists(wav));
                 Assert.Equal(0x31, BitConverter.ToInt16(File.ReadAllBytes(gsm), 20));
             }
@@ -96,7 +101,7 @@ namespace VR2.Tests
             {
                 string wav = Convert(r), wzp = Path.Combine(r.Dir, "call.wzp");
                 byte[] original = File.ReadAllBytes(wav);
-                Assert.True(Until(() => XmlPath(r).Contains(wzp)));
+                Assert.True(Until(() => XmlText(r).Contains(wzp)));
                 Assert.False(File.Exists(wav));
                 Assert.Equal(original.Length, File.ReadAllBytes(wzp).Length);
                 Assert.False(original.SequenceEqual(File.ReadAllBytes(wzp)));
@@ -111,7 +116,7 @@ namespace VR2.Tests
                 string wav = Convert(r, "sox.exe"), log = Path.Combine(r.Dir, "vr2.log");
                 Assert.True(Until(() => File.ReadAllText(log).Contains("Win32Exception")));
                 Assert.True(File.Exists(wav));
-                Assert.Contains(wav, XmlPath(r));
+                Assert.Contains(wav, XmlText(r));
                 Assert.False(File.Exists(Path.Combine(r.Dir, "call_gsm.wav")));
             }
         }
