@@ -52,12 +52,13 @@ namespace VR2.Tests
 
     public class ConversionTests
     {
+        static readonly string Bin = Path.GetDirectoryName(new Uri(typeof(ConversionTests).Assembly.CodeBase).LocalPath);
+
         /// <summary>Puts lame.exe and sox.exe where the converter starts them, runs a call and returns its wav.</summary>
         static string Convert(Recorder r, string missingTool = null)
         {
-            string bin = Path.GetDirectoryName(new Uri(typeof(ConversionTests).Assembly.CodeBase).LocalPath);
             foreach (string exe in new[] { "lame.exe", "sox.exe" })
-                File.Copy(Path.Combine(bin, exe), Path.Combine(Application.StartupPath, exe), true);
+                File.Copy(Path.Combine(Bin, exe), Path.Combine(Application.StartupPath, exe), true);
             if (missingTool != null) File.Delete(Path.Combine(Application.StartupPath, missingTool));
             Start(r);
             string wav = WriteCall(r.Dir);
@@ -70,6 +71,13 @@ namespace VR2.Tests
             return File.ReadAllText(Path.Combine(r.Dir, "call.xml"));
         }
 
+        /// <summary>An MPEG audio frame (sync bits 0xFFE) starts the file, as lame writes it.</summary>
+        static void AssertMp3(string file)
+        {
+            byte[] b = File.ReadAllBytes(file);
+            Assert.Equal(0xFFE, (b[0] << 4) | (b[1] >> 4));
+        }
+
         [Fact]
         public void Mp3ByLameReplacesWavAndXmlNamesIt()
         {
@@ -78,7 +86,7 @@ namespace VR2.Tests
                 string wav = Convert(r), mp3 = Path.Combine(r.Dir, "call.mp3");
                 Assert.True(Until(() => XmlText(r).Contains(mp3)));
                 Assert.False(File.Exists(wav));
-                Assert.Contains("LAME", Encoding.ASCII.GetString(File.ReadAllBytes(mp3)));
+                AssertMp3(mp3);
             }
         }
 
@@ -106,6 +114,16 @@ namespace VR2.Tests
                 Assert.Equal(original.Length, File.ReadAllBytes(wzp).Length);
                 Assert.False(original.SequenceEqual(File.ReadAllBytes(wzp)));
             }
+        }
+
+        [Fact]
+        public void MciConvertWavMP3RunsLameAndWaits()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "vr2mci-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string wav = WriteCall(dir);
+            new VR2WavWorkProcess().mciConvertWavMP3(Path.Combine(Bin, "lame.exe"), wav, true);
+            AssertMp3(Path.Combine(dir, "call.mp3"));
         }
 
         [Fact]
