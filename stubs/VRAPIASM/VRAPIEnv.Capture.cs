@@ -41,10 +41,6 @@ namespace VRAPIASM
             chanRecording = new bool[channelCount];
             for (int i = 0; i < channelCount; i++) chanRecording[i] = true;
             totalCallCount = successfulCallCount = 0;
-            for (int i = 0; i < channelCount; i++)
-            {
-                if (SetChanName != null) SetChanName(i, "VoIP " + (i + 1));
-            }
             string file = (Setting("SetDumpFile") ?? Setting("SetPCAPFile")) as string;
             if (file == null)
             {

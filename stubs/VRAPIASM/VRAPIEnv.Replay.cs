@@ -168,8 +168,11 @@ namespace VRAPIASM
                 else c.File = Setting("SetAudioRootFolder") + "\\" + DateTime.Now.ToString(@"yyyy\\MM\\dd\\") + c.UniqueID + ".wav";
                 chanStatus[ch] = 1;
                 totalCallCount++;
-                SipInfo(c, "NEW CALL", "", msg);
+                // the channel is named as it takes the call; the offered call resets the channel
+                // record, so the INVITE's text follows it
+                SetChanName?.Invoke(ch, "VoIP " + (ch + 1));
                 CallOffered?.Invoke(ch, c.CallerIP, c.Caller, c.CalleeIP, c.Callee, c.Start, c.UniqueID, c.File, c.Dir);
+                SipInfo(c, "NEW CALL", "", msg);
             }
             else if (line.StartsWith("INVITE ") && c.Connect != 0) CallInfo?.Invoke(c.Ch, c.CallerIP, c.Caller, c.CalleeIP, c.Callee, c.UniqueID, c.File, c.Dir);
             else if (line.StartsWith("CANCEL ")) c.Reason = 999999;

@@ -28,14 +28,6 @@ namespace VR2.Tests
             return wav;
         }
 
-        /// <summary>Starts r once earlier recorders are finalized (a VR2Main's finalizer clears MainObj).</summary>
-        public static Recorder Start(Recorder r)
-        {
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
-            return r.Start();
-        }
-
         /// <summary>Raises the capture layer's idle callback for a connected call recorded in wav.</summary>
         public static void EndCall(string wav)
         {
@@ -60,7 +52,7 @@ namespace VR2.Tests
             foreach (string exe in new[] { "lame.exe", "sox.exe" })
                 File.Copy(Path.Combine(Bin, exe), Path.Combine(Application.StartupPath, exe), true);
             if (missingTool != null) File.Delete(Path.Combine(Application.StartupPath, missingTool));
-            Start(r);
+            r.Start();
             string wav = WriteCall(r.Dir);
             EndCall(wav);
             return wav;

@@ -92,7 +92,7 @@ namespace VR2.Tests
             using (Recorder r = new Recorder(Smtp(smtp) + "<NotifyRecordingEmails>a@example.com;b@example.com</NotifyRecordingEmails>" +
                 "<NotifyRecordingScript>" + script + "</NotifyRecordingScript><NotifyXMLServiceURI>" + http.Url + "</NotifyXMLServiceURI>"))
             {
-                Start(r);
+                r.Start();
                 string wav = WriteCall(r.Dir), xml = Path.Combine(r.Dir, "call.xml");
                 EndCall(wav);
 
@@ -127,7 +127,7 @@ namespace VR2.Tests
             using (Recorder r = new Recorder(Smtp(new SmtpSink()) + "<NotifyRecordingEmails>not an address</NotifyRecordingEmails>" +
                 "<NotifyRecordingScript>/nonexistent/notify.sh</NotifyRecordingScript><NotifyXMLServiceURI>" + http.Url + "</NotifyXMLServiceURI>"))
             {
-                Start(r);
+                r.Start();
                 EndCall(WriteCall(r.Dir));
                 Assert.True(Until(() => http.Bodies.Count > 0));
             }
@@ -139,7 +139,7 @@ namespace VR2.Tests
             SmtpSink smtp = new SmtpSink();
             using (Recorder r = new Recorder(Smtp(smtp) + "<NotifyEmails>ops@example.com</NotifyEmails>"))
             {
-                Start(r);
+                r.Start();
                 VRAPIEnv.FatalError(1, 42, 0, "capture stopped", 0);
                 Assert.True(Until(() => smtp.Mails.Count > 0));
                 foreach (string s in new[] { "MAIL FROM:<rec@example.com>", "RCPT TO:<ops@example.com>", "Error Code: 42", "Error Message: capture stopped" })
