@@ -78,12 +78,15 @@ namespace VR2ManagerClient
             timer.Start();
         }
 
-        protected override void OnFormClosed(FormClosedEventArgs e)
+        protected override void Dispose(bool disposing)
         {
-            timer.Stop();
-            client.Disconnect();
-            sip.Stop();
-            base.OnFormClosed(e);
+            if (disposing && sip != null)
+            {
+                timer.Dispose();
+                client.Disconnect();
+                sip.Stop();
+            }
+            base.Dispose(disposing);
         }
 
         /// <summary>Adds a line to the list, on the window's thread.</summary>
