@@ -1,6 +1,7 @@
 // Stand-in for VRAPIASM: replays a capture file (classic libpcap; Ethernet, IPv4, UDP) into the
 // callbacks at the file's own pace: SIP calls by Call-ID on the first free channel, their RTP
-// (PCMU, PCMA) written to 16-bit 8 kHz mono WAV with an XML beside it, RFC 2833 digits as DTMF.
+// (PCMU, PCMA) written to 16-bit 8 kHz mono WAV (an .mp3 name: encoded by lame) with an XML beside
+// it, RFC 2833 digits as DTMF.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -187,6 +188,13 @@ namespace VRAPIASM
             {
                 WavHeader(c.Wav, (int)c.Wav.Length - 44);
                 c.Wav.Close();
+                if (c.File.EndsWith(".mp3"))
+                {
+                    // an .mp3 name (SetAudioFileFormat 1): Debian's lame encodes what was recorded
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("lame",
+                        "--quiet --preset phone \"" + (c.File + ".wav\" \"" + c.File).Replace('\\', '/') + "\"") { UseShellExecute = false }).WaitForExit();
+                    File.Delete(c.File + ".wav");
+                }
                 if (!0.Equals(Setting("SetEnableXML")))
                 {
                     Func<uint, string> time = t => t == 0 ? "" : DateTimeOffset.FromUnixTimeSeconds(t).LocalDateTime.ToString("yyyy-MM-dd HH:mm:ss");
@@ -225,7 +233,7 @@ namespace VRAPIASM
             {
                 // the file's folders are made here (the recorder's names are lower-cased, and Mono maps only the backslashes)
                 Directory.CreateDirectory(c.File.Substring(0, c.File.LastIndexOfAny(new char[] { '\\', '/' }) + 1));
-                c.Wav = new FileStream(c.File, FileMode.Create);
+                c.Wav = new FileStream(c.File.EndsWith(".mp3") ? c.File + ".wav" : c.File, FileMode.Create);
                 WavHeader(c.Wav, 0);
             }
             // both directions are mixed: each packet goes at its time since the call's first audio
