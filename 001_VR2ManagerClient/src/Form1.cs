@@ -54,9 +54,10 @@ namespace VR2ManagerClient
 
             ConnectButton.Click += (s, e) =>
             {
-                int colon = Address.Text.LastIndexOf(':');
+                int colon = Address.Text.LastIndexOf(':'), port;
                 client.Disconnect();
-                if (!client.Connect(Address.Text.Substring(0, colon), Convert.ToInt32(Address.Text.Substring(colon + 1))))
+                if (colon < 1 || !int.TryParse(Address.Text.Substring(colon + 1), out port) || port < 1 || port > 65535
+                    || !client.Connect(Address.Text.Substring(0, colon), port))
                     Add("Cannot connect to " + Address.Text);
             };
             StatusGeneralButton.Click += (s, e) => client.GetStatus("general");

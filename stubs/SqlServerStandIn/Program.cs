@@ -4,7 +4,8 @@
 // parameters), answering with text-column result sets, DONE row counts and ERROR tokens. Every
 // statement runs in SQLite as written, in FOLDER/DBNAME.db, parameters bound by name; only
 // "IF OBJECT_ID(@t, 'U') IS NOT NULL SELECT 'true' ELSE SELECT 'false'" is answered from SQLite's
-// own table list.
+// own table list, and an IDENTITY column is made SQLite's own row number (INTEGER PRIMARY KEY
+// AUTOINCREMENT).
 // Usage: mono SqlServerStandIn.exe PORT FOLDER
 using System;
 using System.Collections.Generic;
@@ -118,6 +119,7 @@ namespace SqlServerStandIn
         {
             try {
                 SqliteCommand cmd = db.CreateCommand();
+                sql = Regex.Replace(sql, @"\b\w+ IDENTITY\(\d+, *\d+\)", "INTEGER PRIMARY KEY AUTOINCREMENT", RegexOptions.IgnoreCase);
                 cmd.CommandText = Regex.Replace(sql, @"IF OBJECT_ID\((@\w+), *'U'\) IS NOT NULL SELECT 'true' ELSE SELECT 'false'",
                     "SELECT CASE WHEN EXISTS(SELECT 1 FROM sqlite_master WHERE type='table' AND name=$1 COLLATE NOCASE) THEN 'true' ELSE 'false' END", RegexOptions.IgnoreCase);
                 foreach (SqliteParameter par in pars) cmd.Parameters.Add(par);

@@ -97,7 +97,7 @@ namespace VR2.Tests
             using (StandIn db = new StandIn())
             using (Recorder r = new Recorder(DbConfig(db.Port)).Start())
             {
-                Assert.Equal("calls;channels", db.Query("SELECT name FROM sqlite_master ORDER BY name"));
+                Assert.Equal("calls;channels", db.Query("SELECT name FROM sqlite_master WHERE name NOT LIKE 'sqlite_%' ORDER BY name"));
                 Assert.Equal("0:0;1:0;2:0;3:0", db.Query("SELECT ChanID || ':' || ChanStatus FROM channels ORDER BY ChanID"));
 
                 // held, so that the worker sends both changes in the same batch

@@ -64,6 +64,13 @@ namespace VR2.Tests
             using (Form1 form = new Form1(Recorder.FreePort()))
             {
                 form.Show();
+                // an address that is not host:port with a port from 1 to 65535 is listed as refused
+                foreach (string bad in new[] { "", "localhost", "127.0.0.1:abc", "127.0.0.1:99999" })
+                {
+                    form.Address.Text = bad;
+                    form.ConnectButton.PerformClick();
+                    Assert.Equal("Cannot connect to " + bad, form.EventList.Items[form.EventList.Items.Count - 1]);
+                }
                 form.Address.Text = "127.0.0.1:" + r.Port;
                 form.ConnectButton.PerformClick();
                 Assert.NotNull(WaitFor(form, "Connected True"));
