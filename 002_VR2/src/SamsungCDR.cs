@@ -117,6 +117,7 @@ namespace VR2
             catch (SocketException se)
             {
                 VRAPIASM.VRAPIEnv.Log(1, se.ToString());
+                sp.tcpclient.Close();
                 sp.isExiting = true;
                 return;
             }
@@ -211,6 +212,12 @@ namespace VR2
                     catch (System.Net.Sockets.SocketException se)
                     {
                         VRAPIASM.VRAPIEnv.Log(1, se.ToString());
+                    }
+                    // A connection reset during Read comes as an IOException; the failed read
+                    // leaves Connected false, so the loop ends and the worker is restarted.
+                    catch (System.IO.IOException ioe)
+                    {
+                        VRAPIASM.VRAPIEnv.Log(1, ioe.ToString());
                     }
                 }
                 else

@@ -827,16 +827,18 @@ namespace VR2
 
             // Get the response.
 
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+            // Disposing the response closes its stream and frees the connection.
+            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse()) {
 
-            // Get the stream containing content returned by the server.
+                // Get the stream containing content returned by the server.
 
-            if (response.StatusCode == HttpStatusCode.OK) {
-                StreamReader streamReader = new StreamReader(response.GetResponseStream());
-                return (streamReader.ReadToEnd());
-            }
-            else {
-                return null;
+                if (response.StatusCode == HttpStatusCode.OK) {
+                    StreamReader streamReader = new StreamReader(response.GetResponseStream());
+                    return (streamReader.ReadToEnd());
+                }
+                else {
+                    return null;
+                }
             }
         }
 
@@ -948,7 +950,7 @@ namespace VR2
                     SMTPServer.Credentials = new System.Net.NetworkCredential(email_set.emailAddr, email_set.emailPassword);
                     SMTPServer.EnableSsl = email_set.emailSSL;
                     SMTPServer.SendCompleted += new System.Net.Mail.SendCompletedEventHandler(SendCompletedCallback);
-                    SMTPServer.SendAsync(mailobj, this);
+                    SMTPServer.SendAsync(mailobj, mailobj);
                 }
                 catch (Exception exc) {
                     VRAPIEnv.Log(1, exc.Message);
@@ -1069,10 +1071,12 @@ namespace VR2
                     p.StartInfo = startInfo;
                     p.Start();
 
-                    // Both output streams are read to the end before WaitForExit. This thread, and
-                    // the event lock it holds, stays blocked until the script exits.
+                    // Both output streams are read to the end before WaitForExit, the error stream
+                    // alongside, so a script that fills either pipe is not left waiting. This thread
+                    // stays blocked until the script exits.
+                    System.Threading.Tasks.Task<string> errorRead = p.StandardError.ReadToEndAsync();
                     string output = p.StandardOutput.ReadToEnd();
-                    string error = p.StandardError.ReadToEnd();
+                    string error = errorRead.Result;
                     
                     p.WaitForExit();
                     
@@ -1170,8 +1174,8 @@ namespace VR2
             string eventStr = "";
 
             // The queue is drained under the same lock the native callbacks enqueue with. All
-            // event work, including email, script and upload notification, runs with the lock
-            // held, so callbacks block until it finishes.
+            // event work runs with the lock held, except a finished call's notification and
+            // conversion, so email, script and upload do not block the callbacks.
             lock (this) {
                 while (event_queue.Count > 0) {
                     e = event_queue.Dequeue();
@@ -1286,6 +1290,7 @@ namespace VR2
                         chan.CallerRTPAddr = Channels[chan.ChanIndex].CallerRTPAddr;
                         chan.CalleeRTPAddr = Channels[chan.ChanIndex].CalleeRTPAddr;
                         
+                        System.Threading.Monitor.Exit(this);
                         try {
                             // Calls with reason 401 or 407 get no file processing and no database
                             // row. They do still get notifications through the else branch.
@@ -1349,6 +1354,7 @@ namespace VR2
                         catch (System.Exception ex) {
                             VRAPIEnv.Log(1, ex.ToString());
                         }
+                        System.Threading.Monitor.Enter(this);
 
                         try {
                             if (chan.Reason != 401 && chan.Reason != 407) {
@@ -1438,10 +1444,9 @@ namespace VR2
                                 SMTPServer.Credentials = new System.Net.NetworkCredential(email_set.emailAddr, email_set.emailPassword);
                                 SMTPServer.EnableSsl = email_set.emailSSL;
                                 SMTPServer.SendCompleted += new System.Net.Mail.SendCompletedEventHandler(SendCompletedCallback);
-                                // SendAsync returns at once and the result is logged from
-                                // SendCompletedCallback. The SmtpClient and message are not
-                                // disposed here.
-                                SMTPServer.SendAsync(mailobj, this);
+                                // SendAsync returns at once; SendCompletedCallback logs the
+                                // result and disposes the SmtpClient and message.
+                                SMTPServer.SendAsync(mailobj, mailobj);
                             }
                             catch (Exception exc) {
                                 VRAPIEnv.Log(1, exc.Message);
@@ -1485,6 +1490,12 @@ namespace VR2
                 else {
                     VRAPIEnv.Log(4, "Email Notification Send Succeeded!");
                 }
+                // The message, with any attached audio file, and the client are released once
+                // the send has ended. Mono's MailMessage.Dispose leaves the attachments open, so
+                // they are disposed first.
+                ((System.Net.Mail.MailMessage)e.UserState).Attachments.Dispose();
+                ((System.Net.Mail.MailMessage)e.UserState).Dispose();
+                ((System.Net.Mail.SmtpClient)sender).Dispose();
             }
             catch (System.Exception) {
                 ;

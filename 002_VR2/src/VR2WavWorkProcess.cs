@@ -96,6 +96,7 @@ namespace VR2
             {
                 MP3Convert_Process.WaitForExit();
             }
+            MP3Convert_Process.Dispose();
         }
 
         /// <summary>
@@ -158,151 +159,153 @@ namespace VR2
                 while (pw2.Count > 0)
                 {
                     pw = pw2.Dequeue();
-
-                    string dstfn = "";
-                    string processCommand = "";
-                    // Each job is delayed 500 ms before work starts.
-                    Thread.Sleep(500);
-                    //不需要进行转换
-                    if (pw.type == 0)
+                    try
                     {
-                        dstfn = pw.fn;
 
-                    }
-
-                    //转换成mp3
-                    else if (pw.type == 1)
-                    {
-                        // Replace changes every ".wav" in the path, directory names included; a
-                        // path without ".wav" is left unconverted.
-                        if (pw.fn.Contains(".wav"))
-                        {
-                            dstfn = pw.fn.Replace(".wav", ".mp3");
-                        }
-                        else
-                        {
-                            dstfn = pw.fn;
-                        }
-
-                    }
-                    else if (pw.type == 2)
-                    {
-                        dstfn = pw.fn.Replace(".wav", "_gsm.wav");
-                    }
-                    else if (pw.type == 3)
-                    {
-                        dstfn = pw.fn.Replace(".wav", ".wzp");
-                    }
-
-
-
-
-
-
-                    //转换成mp3
-                    if (pw.type == 2 || (pw.type == 1 && pw.fn.Contains(".wav")))
-                    {
-                        if (pw.type == 1)
-                        {
-                            #region commentLamePartOfCode
-
-                            processCommand = "--preset phone \"" + pw.fn + "\" \"" + dstfn + "\"";
-
-                            #endregion
-
-                        }
-                        else if (pw.type == 2)
-                        {
-                            processCommand = "\"" + pw.fn + "\" -g \"" + dstfn + "\"";
-                        }
-
-                        ProcessStartInfo psInfo = new ProcessStartInfo();
-
-                        if (pw.type == 1)
-                            psInfo.FileName = System.Windows.Forms.Application.StartupPath + "\\lame.exe";
-                        else if (pw.type == 2)
-                            psInfo.FileName = System.Windows.Forms.Application.StartupPath + "\\sox.exe";
-
-                        psInfo.Arguments = processCommand;
-                        psInfo.WindowStyle = ProcessWindowStyle.Minimized;
-
-                        if (VR2Main.MainObj.UserName.Length > 0 && VR2Main.MainObj.Password != null)
-                        {
-                            psInfo.UserName = VR2Main.MainObj.UserName;
-                            psInfo.Password = VR2Main.MainObj.Password;
-                            psInfo.Domain = VR2Main.MainObj.Domain;
-                        }
-
-                        try
-                        {
-                            Process ffmpeg_Process = Process.Start(psInfo);
-                            ffmpeg_Process.WaitForExit();
-
-                        }
-                        catch (Exception e)
-                        {
-                            VRAPIEnv.Log(1, e.ToString());
-                            // On a launch failure the job is dropped; the source and its metadata
-                            // stay unchanged.
-                            continue;
-                        }
-                    }
-                    else if (pw.type == 3)
-                    {
-                        GTAPIASM.GTEncode.FileEncode(pw.fn, dstfn);
-                    }
-
-
-
-
-                    // The intermediate file is deleted after encoding, so only the encoded copy
-                    // remains. For type 0 this means the original .wav itself is replaced.
-                    if (pw.encode == 1)
-                    {
+                        string dstfn = "";
+                        string processCommand = "";
+                        // Each job is delayed 500 ms before work starts.
+                        Thread.Sleep(500);
+                        //不需要进行转换
                         if (pw.type == 0)
                         {
-                            string mzpfn = dstfn.Replace(".wav", ".wzp");
-                            GTAPIASM.GTEncode.FileEncode(dstfn, mzpfn);
-                            File.Delete(dstfn);
-                            dstfn = mzpfn;
+                            dstfn = pw.fn;
+
                         }
+
+                        //转换成mp3
                         else if (pw.type == 1)
                         {
-                            string mzpfn = dstfn.Replace(".mp3", ".mzp");
-                            GTAPIASM.GTEncode.FileEncode(dstfn, mzpfn);
-                            File.Delete(dstfn);
-                            dstfn = mzpfn;
+                            // Replace changes every ".wav" in the path, directory names included; a
+                            // path without ".wav" is left unconverted.
+                            if (pw.fn.Contains(".wav"))
+                            {
+                                dstfn = pw.fn.Replace(".wav", ".mp3");
+                            }
+                            else
+                            {
+                                dstfn = pw.fn;
+                            }
+
                         }
                         else if (pw.type == 2)
                         {
-                            string mzpfn = dstfn.Replace(".wav", ".wzp");
-                            GTAPIASM.GTEncode.FileEncode(dstfn, mzpfn);
-                            File.Delete(dstfn);
-                            dstfn = mzpfn;
+                            dstfn = pw.fn.Replace(".wav", "_gsm.wav");
                         }
-                    }
-
-
-                    // The source is deleted only once the target exists; a failed conversion
-                    // leaves the original in place.
-                    if (File.Exists(dstfn))
-                    {
-                        VRAPIEnv.Log(1, "VR2WavWorkProcess.Run 9 " + pw.fn + "," + dstfn);
-                        //现在经过上边的判断，只有确定的执行转换操作的语音文件才会被删除，没有转换的语音文件依然保留。
-                        if (pw.fn != dstfn)
-                            File.Delete(pw.fn);
-
-                        if (pw.type == 1 || pw.type == 2 || pw.type == 3 || pw.encode == 1)
+                        else if (pw.type == 3)
                         {
+                            dstfn = pw.fn.Replace(".wav", ".wzp");
+                        }
+
+
+
+
+
+
+                        //转换成mp3
+                        if (pw.type == 2 || (pw.type == 1 && pw.fn.Contains(".wav")))
+                        {
+                            if (pw.type == 1)
+                            {
+                                #region commentLamePartOfCode
+
+                                processCommand = "--preset phone \"" + pw.fn + "\" \"" + dstfn + "\"";
+
+                                #endregion
+
+                            }
+                            else if (pw.type == 2)
+                            {
+                                processCommand = "\"" + pw.fn + "\" -g \"" + dstfn + "\"";
+                            }
+
+                            ProcessStartInfo psInfo = new ProcessStartInfo();
+
+                            if (pw.type == 1)
+                                psInfo.FileName = System.Windows.Forms.Application.StartupPath + "\\lame.exe";
+                            else if (pw.type == 2)
+                                psInfo.FileName = System.Windows.Forms.Application.StartupPath + "\\sox.exe";
+
+                            psInfo.Arguments = processCommand;
+                            psInfo.WindowStyle = ProcessWindowStyle.Minimized;
+
+                            if (VR2Main.MainObj.UserName.Length > 0 && VR2Main.MainObj.Password != null)
+                            {
+                                psInfo.UserName = VR2Main.MainObj.UserName;
+                                psInfo.Password = VR2Main.MainObj.Password;
+                                psInfo.Domain = VR2Main.MainObj.Domain;
+                            }
+
                             try
                             {
-                                // The metadata file sits next to the recording under the same
-                                // name. This waits up to about 2 s for it to appear, then loads
-                                // anyway and logs if it is still missing.
-                                string xml_file_name = pw.fn.Replace(".wav", ".xml");
-                                if (!File.Exists(xml_file_name))
+                                Process ffmpeg_Process = Process.Start(psInfo);
+                                ffmpeg_Process.WaitForExit();
+                                ffmpeg_Process.Dispose();
+
+                            }
+                            catch (Exception e)
+                            {
+                                VRAPIEnv.Log(1, e.ToString());
+                                // On a launch failure the job is dropped; the source and its metadata
+                                // stay unchanged.
+                                continue;
+                            }
+                        }
+                        else if (pw.type == 3)
+                        {
+                            GTAPIASM.GTEncode.FileEncode(pw.fn, dstfn);
+                        }
+
+
+
+
+                        // The intermediate file is deleted after encoding, so only the encoded copy
+                        // remains. For type 0 this means the original .wav itself is replaced. A name
+                        // without the extension that the encoded name replaces is kept unencoded,
+                        // since encoding it would write onto the file and then delete it.
+                        if (pw.encode == 1)
+                        {
+                            if (pw.type == 0 && dstfn.Contains(".wav"))
+                            {
+                                string mzpfn = dstfn.Replace(".wav", ".wzp");
+                                GTAPIASM.GTEncode.FileEncode(dstfn, mzpfn);
+                                File.Delete(dstfn);
+                                dstfn = mzpfn;
+                            }
+                            else if (pw.type == 1 && dstfn.Contains(".mp3"))
+                            {
+                                string mzpfn = dstfn.Replace(".mp3", ".mzp");
+                                GTAPIASM.GTEncode.FileEncode(dstfn, mzpfn);
+                                File.Delete(dstfn);
+                                dstfn = mzpfn;
+                            }
+                            else if (pw.type == 2)
+                            {
+                                string mzpfn = dstfn.Replace(".wav", ".wzp");
+                                GTAPIASM.GTEncode.FileEncode(dstfn, mzpfn);
+                                File.Delete(dstfn);
+                                dstfn = mzpfn;
+                            }
+                        }
+
+
+                        // The source is deleted only once the target exists; a failed conversion
+                        // leaves the original in place.
+                        if (File.Exists(dstfn))
+                        {
+                            VRAPIEnv.Log(1, "VR2WavWorkProcess.Run 9 " + pw.fn + "," + dstfn);
+                            //现在经过上边的判断，只有确定的执行转换操作的语音文件才会被删除，没有转换的语音文件依然保留。
+                            if (pw.fn != dstfn)
+                                File.Delete(pw.fn);
+
+                            if (pw.type == 1 || pw.type == 2 || pw.type == 3 || pw.encode == 1)
+                            {
+                                try
                                 {
-                                    System.Threading.Thread.Sleep(500);
+                                    // The metadata file sits next to the recording under the same
+                                    // name. This waits up to about 2 s for it to appear, then loads
+                                    // anyway and logs if it is still missing.
+                                    string xml_file_name = pw.fn.Replace(".wav", ".xml");
                                     if (!File.Exists(xml_file_name))
                                     {
                                         System.Threading.Thread.Sleep(500);
@@ -312,27 +315,37 @@ namespace VR2
                                             if (!File.Exists(xml_file_name))
                                             {
                                                 System.Threading.Thread.Sleep(500);
+                                                if (!File.Exists(xml_file_name))
+                                                {
+                                                    System.Threading.Thread.Sleep(500);
+                                                }
                                             }
                                         }
                                     }
+                                    System.Xml.XmlDocument xd = new System.Xml.XmlDocument();
+                                    // A null resolver stops the load from fetching external entities
+                                    // or DTDs.
+                                    xd.XmlResolver = null;
+                                    xd.Load(xml_file_name);
+                                    // Points the record's PATH at the final converted file, so
+                                    // playback finds it after the source is deleted.
+                                    xd.DocumentElement.SelectSingleNode("//CALL/RECORD/PATH").InnerText = dstfn;
+                                    xd.Save(xml_file_name);
+
                                 }
-                                System.Xml.XmlDocument xd = new System.Xml.XmlDocument();
-                                // A null resolver stops the load from fetching external entities
-                                // or DTDs.
-                                xd.XmlResolver = null;
-                                xd.Load(xml_file_name);
-                                // Points the record's PATH at the final converted file, so
-                                // playback finds it after the source is deleted.
-                                xd.DocumentElement.SelectSingleNode("//CALL/RECORD/PATH").InnerText = dstfn;
-                                xd.Save(xml_file_name);
+                                catch (Exception e)
+                                {
+                                    VRAPIEnv.Log(1, e.ToString());
 
-                            }
-                            catch (Exception e)
-                            {
-                                VRAPIEnv.Log(1, e.ToString());
-
+                                }
                             }
                         }
+                    }
+                    catch (Exception e)
+                    {
+                        // A job that throws, e.g. encoding a file that the converter did not
+                        // write, is logged and dropped, so the jobs after it still run.
+                        VRAPIEnv.Log(1, e.ToString());
                     }
                 }
             }

@@ -61,7 +61,7 @@ namespace VR2Svc
 
 		private void InitializeComponent()
 		{
-      this.ServiceName = "VoIPRecorderService";
+      this.ServiceName = "PeltaRen Networks VoIP Recorder v2";
 
 		}
 	}

@@ -105,6 +105,30 @@ namespace VR2.Tests
                 Assert.False(File.Exists(wav));
                 Assert.Equal(original.Length, File.ReadAllBytes(wzp).Length);
                 Assert.False(original.SequenceEqual(File.ReadAllBytes(wzp)));
+
+                // a name without .wav has no encoded name of its own: it is kept as it is
+                string au = Path.Combine(r.Dir, "call.au");
+                File.WriteAllBytes(au, original);
+                EndCall(au);
+                Assert.True(Until(() => File.ReadAllText(Path.Combine(r.Dir, "vr2.log")).Contains("Run 9 " + au)));
+                Assert.Equal(original, File.ReadAllBytes(au));
+            }
+        }
+
+        [Fact]
+        public void FailedEncodeDoesNotStopLaterJobs()
+        {
+            using (Recorder r = new Recorder("<AudioFileFormat>2</AudioFileFormat><EncryptAudioFile>1</EncryptAudioFile>"))
+            {
+                string wav = Convert(r), bad = Path.Combine(r.Dir, "bad.wav");
+                Assert.True(Until(() => XmlText(r).Contains("call_gsm.wzp")));
+                // sox cannot read it, so there is no _gsm.wav to encode
+                File.WriteAllBytes(bad, new byte[2000]);
+                EndCall(bad);
+                Assert.True(Until(() => File.ReadAllText(Path.Combine(r.Dir, "vr2.log")).Contains("FileNotFoundException")));
+                EndCall(WriteCall(r.Dir));
+                Assert.True(Until(() => XmlText(r).Contains("call_gsm.wzp")));
+                Assert.False(File.Exists(wav));
             }
         }
 

@@ -121,6 +121,24 @@ namespace VR2.Tests
         }
 
         [Fact]
+        public void ScriptWithLongErrorOutputNeitherHangsNorHoldsCapture()
+        {
+            string script = Path.GetTempFileName(), started = script + ".started";
+            File.WriteAllText(script, "#!/bin/sh\ntouch " + started + "\nhead -c 100000 /dev/zero | tr '\\0' x >&2\nsleep 2\necho END >&2\n");
+            Process.Start("chmod", "+x " + script).WaitForExit();
+            using (Recorder r = new Recorder("<NotifyRecordingScript>" + script + "</NotifyRecordingScript>"))
+            {
+                r.Start();
+                EndCall(WriteCall(r.Dir));
+                Assert.True(Until(() => File.Exists(started)));
+                Stopwatch offered = Stopwatch.StartNew();
+                VRAPIEnv.CallOffered(1, "10.0.0.1", "1001", "10.0.0.2", "1002", 0, "u2", "a.wav", 0);
+                Assert.True(offered.ElapsedMilliseconds < 1000);
+                Assert.True(Until(() => File.ReadAllText(Path.Combine(r.Dir, "vr2.log")).Contains("xEND")));
+            }
+        }
+
+        [Fact]
         public void FailingNotifiersDoNotStopTheUpload()
         {
             using (HttpSink http = new HttpSink("ok"))
