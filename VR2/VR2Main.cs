@@ -362,9 +362,7 @@ namespace VR2
         public static DateTime UnixTimeToDateTime(string text)
         {
             double seconds = double.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
-            DateTime dt = Epoch;
-            dt = dt.AddSeconds(seconds);
-            return dt.ToLocalTime();
+            return Epoch.AddSeconds(seconds).ToLocalTime();
         }
 
         /// <summary>
@@ -1119,7 +1117,7 @@ namespace VR2
 
                     // Duration is the connected time truncated to whole seconds. Example: 61.9 s
                     // sends 61. A call that never connected can give a negative value.
-                    TimeSpan span = (TimeSpan)(chan.EndTime - chan.ConnectTime);
+                    TimeSpan span = chan.EndTime - chan.ConnectTime;
                     int duration = (int)span.TotalSeconds;
 
                     if (wt == 1) {
@@ -2238,7 +2236,7 @@ namespace VR2
                 tmpNode = root.SelectSingleNode("//VoiceRecorder/VoIP/RecordCallLegs");
 
                 if (tmpNode != null) {
-                    RecordCallLegs = (bool)(GetBooleanFromXMLNode(tmpNode) == true);
+                    RecordCallLegs = GetBooleanFromXMLNode(tmpNode);
                 }
                 else {
                     RecordCallLegs = false;
@@ -2247,7 +2245,7 @@ namespace VR2
                 tmpNode = root.SelectSingleNode("//VoiceRecorder/VoIP/RecordStereo");
 
                 if (tmpNode != null) {
-                    RecordStereo = (bool)(GetBooleanFromXMLNode(tmpNode) == true);
+                    RecordStereo = GetBooleanFromXMLNode(tmpNode);
                 }
                 else {
                     RecordStereo = false;
@@ -4207,7 +4205,7 @@ namespace VR2
                     if (call.CallConnected == true) {
                         // Convert.ToInt32 rounds half to even. Example: 12.5 s is stored as 12,
                         // and 13.5 s as 14.
-                        TimeSpan span = (TimeSpan)(call.EndTime - call.ConnectTime);
+                        TimeSpan span = call.EndTime - call.ConnectTime;
                         Int32 duration = Convert.ToInt32(span.TotalSeconds);
 
                         sSql += "Duration=" + duration.ToString() + ", ";
@@ -4296,9 +4294,7 @@ namespace VR2
                     sSql += "'" + GetSQLDateTime(call.EndTime) + "', ";
 
                     if (call.CallConnected == true) {
-                        TimeSpan span;
-
-                        span = (TimeSpan)(call.EndTime - call.ConnectTime);
+                        TimeSpan span = call.EndTime - call.ConnectTime;
 
                         Int32 duration = Convert.ToInt32(span.TotalSeconds);
 
@@ -4309,10 +4305,6 @@ namespace VR2
                     }
 
                     sSql += "'" + SqlEscape(call.UniqueID) + "', ";
-
-                    string astr;
-
-                    astr = call.AudioFile;
 
                     if (call.AudioFile.Length > 0) {
                         if (System.IO.File.Exists(call.AudioFile) == false) {
@@ -4345,7 +4337,7 @@ namespace VR2
                     cmd.Parameters.AddWithValue("@CallerName", GetDisplayNameFromSIPAddr(call.CallerID));
                     cmd.Parameters.AddWithValue("@Callee", GetIDFromSIPAddr(call.CalleeID));
                     cmd.Parameters.AddWithValue("@CalleeName", GetDisplayNameFromSIPAddr(call.CalleeID));
-                    cmd.Parameters.AddWithValue("@AudioFN", astr);
+                    cmd.Parameters.AddWithValue("@AudioFN", call.AudioFile);
 
                     cmd.ExecuteNonQuery();
 
@@ -4701,7 +4693,7 @@ namespace VR2
                     bool foundNresult = false;
 
                     foreach (TAPICDR tc in TapiCalls) {
-                        TimeSpan span = (TimeSpan)(DateTime.Now - tc.CallEndTime);
+                        TimeSpan span = DateTime.Now - tc.CallEndTime;
 
                         if (tc.CallDone && tc.CallerID == args.Call.CallerID &&
                             span.TotalSeconds <= 1 && tc.CallDir == 0) {
