@@ -3896,7 +3896,7 @@ namespace VR2
             return ss;
         }
 
-        public static string GetSIPAddressInfo(int flag, string sipAddr)
+        public static string GetSIPAddressInfo(int part, string sipAddr)
         {
             if (sipAddr == null) return "";
             if (sipAddr.Length == 0) return "";
@@ -3919,13 +3919,13 @@ namespace VR2
             index1 = 0;
             index2 = 0;
 
-            if (flag == 0) { // DisplayName
+            if (part == 0) { // DisplayName
                 index1 = sipAddr.IndexOf("<sip:");
 
                 if (index1 == -1 || index1 == 0) return "";
                 return sipAddr.Substring(0, index1);
             }
-            if (flag == 1) { // URI
+            if (part == 1) { // URI user part
                 index1 = sipAddr.IndexOf("<sip:");
 
                 if (index1 == -1) return "";
@@ -3938,7 +3938,7 @@ namespace VR2
 
                 return sipAddr.Substring(index1, index2 - index1);
             }
-            if (flag == 2) { // Username
+            if (part == 2) { // Host
                 index1 = sipAddr.IndexOf('@');
 
                 if (index1 == -1) {
@@ -3977,7 +3977,7 @@ namespace VR2
 
                 return s;
             }
-            if (flag == 3) { // IP or Domain
+            if (part == 3) { // Port
                 index1 = sipAddr.IndexOf('@');
 
                 if (index1 == -1) {
