@@ -147,10 +147,10 @@ namespace VR2
                         // and put before the next read, so a record spanning two reads is parsed
                         // whole. Splitting on both CR and LN leaves empty strings between CRLF
                         // pairs, which the length check skips.
-                        string[] sp_events = (str.Split(new char[2] { '\r', '\n' }));
-                        rest = sp_events[sp_events.Length - 1];
-                        sp_events[sp_events.Length - 1] = string.Empty;
-                        foreach (string s in sp_events)
+                        string[] lines = (str.Split(new char[2] { '\r', '\n' }));
+                        rest = lines[lines.Length - 1];
+                        lines[lines.Length - 1] = string.Empty;
+                        foreach (string s in lines)
                         {
                             if (s.Length > 0)
                             {

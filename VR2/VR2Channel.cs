@@ -108,17 +108,17 @@ namespace VR2
             if (SIPMsg.Length == 0)
                 return value;
 
-            int pos1 = SIPMsg.IndexOf(headerName);
-            if (pos1 >= 0)
+            int headerPos = SIPMsg.IndexOf(headerName);
+            if (headerPos >= 0)
             {
-                string s1 = SIPMsg.Substring(pos1 + headerName.Length);
-                for (int ii = 0; ii < s1.Length; ii++)
+                string afterHeader = SIPMsg.Substring(headerPos + headerName.Length);
+                for (int ii = 0; ii < afterHeader.Length; ii++)
                 {
-                    if (s1[ii] == '\r' || s1[ii] == '\n')
+                    if (afterHeader[ii] == '\r' || afterHeader[ii] == '\n')
                     {
                         break;
                     }
-                    value = value + s1[ii];
+                    value = value + afterHeader[ii];
                 }
             }
             return value.Trim();

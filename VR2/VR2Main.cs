@@ -371,36 +371,36 @@ namespace VR2
         /// and x. Example: "1??" matches "123" but not "12". "2*" matches "2" followed by anything.
         /// An empty pattern matches only an empty string.
         /// </summary>
-        public bool PatternMatch(string pattern, string s1)
+        public bool PatternMatch(string pattern, string text)
         {
-            int index1 = 0;
-            int index2 = 0;
+            int patternIndex = 0;
+            int textIndex = 0;
 
             // The loop stops as soon as either string is used up. The check after the loop then
             // requires both to be fully consumed, or the pattern to have only a trailing '*' left.
-            for (index2 = 0; index2 < s1.Length && index1 < pattern.Length; index2++) {
-                if (pattern[index1] == '*') {
+            for (textIndex = 0; textIndex < text.Length && patternIndex < pattern.Length; textIndex++) {
+                if (pattern[patternIndex] == '*') {
                     // When '*' is not the last pattern character, the input index still advances
                     // on a mismatch. The '*' therefore keeps absorbing characters.
-                    if (index1 < (pattern.Length-1)) {
-                        if (s1[index2] == pattern[index1+1]) index1+=2;
+                    if (patternIndex < (pattern.Length-1)) {
+                        if (text[textIndex] == pattern[patternIndex+1]) patternIndex+=2;
                     }
                     else {
                         return true;
                     }
                 }
-                else if (pattern[index1] == '?') {
-                    index1++;
+                else if (pattern[patternIndex] == '?') {
+                    patternIndex++;
                 }
                 else {
-                    if (s1[index2] != pattern[index1]) return false;
-                    else index1++;
+                    if (text[textIndex] != pattern[patternIndex]) return false;
+                    else patternIndex++;
                 }
             }
 
             // A trailing '*' reached only after the input is exhausted matches the empty rest.
             // Example: "12*" against "12" returns true.
-            if (index2 == s1.Length && (index1 == pattern.Length || pattern.Substring(index1) == "*")) {
+            if (textIndex == text.Length && (patternIndex == pattern.Length || pattern.Substring(patternIndex) == "*")) {
                 return true;
             }
 
@@ -413,7 +413,7 @@ namespace VR2
         /// </summary>
         public bool IsExtension(string addr)
         {
-            string resultS = "";
+            string number = "";
 
             if (addr == "PBX") {
                 return false;
@@ -421,15 +421,15 @@ namespace VR2
             else if (addr.Contains("sip:")) {
                 // For SIP addresses only the user part of the URI is tested. An address without
                 // '@' yields an empty string here.
-                resultS = GetSIPAddressInfo(1, addr);
+                number = GetSIPAddressInfo(1, addr);
             }
             else if (addr.IndexOf("DCS Line ") == 0) {
                 // 9 is the length of the "DCS Line " prefix. The line number after it is what gets
                 // matched.
-                resultS = addr.Substring(9);
+                number = addr.Substring(9);
             }
             else {
-                resultS = addr;
+                number = addr;
             }
 
             // The split does not remove empty entries. An empty ExtenPattern gives one empty
@@ -437,7 +437,7 @@ namespace VR2
             string[] patternList = ExtenPattern.Split(';',',','|',' ');
 
             foreach (string pattern in patternList) {
-                if (PatternMatch(pattern, resultS)) {
+                if (PatternMatch(pattern, number)) {
                     return true;
                 }
             }
@@ -537,33 +537,33 @@ namespace VR2
         {
             bool matchedFound = false;
             RTPPBXExten callerExten = null, calleeExten = null;
-            string testKey1 = "", testKey2 = "";
+            string callerKey = "", calleeKey = "";
 
             // "PBX" marks the side the capture layer could not name. The other side becomes the
-            // lookup key. testKey1 is the caller side and testKey2 the callee side.
+            // lookup key.
             if (CallerID == "PBX" && CalleeID != "PBX") {
-                testKey2 = CalleeID;
+                calleeKey = CalleeID;
             }
 
             if (CallerID != "PBX" && CalleeID == "PBX") {
-                testKey1 = CallerID;
+                callerKey = CallerID;
             }
 
             // A SIP caller or callee replaces the key with its URI user part. This overrides the
             // "PBX" rule above.
             if (CallerID.Contains("sip:")) {
-                testKey1 = GetSIPAddressInfo(1, CallerID);
+                callerKey = GetSIPAddressInfo(1, CallerID);
             }
 
             if (CalleeID.Contains("sip:")) {
-                testKey2 = GetSIPAddressInfo(1, CalleeID);
+                calleeKey = GetSIPAddressInfo(1, CalleeID);
             }
             
-            VRAPIEnv.Log(4, "CorrectTAPICallInfo keyInfo1: " + testKey1 + " keyInfo2: " + testKey2);
+            VRAPIEnv.Log(4, "CorrectTAPICallInfo keyInfo1: " + callerKey + " keyInfo2: " + calleeKey);
 
             // With no usable key no TAPI record can be matched, so the inputs are returned
             // unchanged.
-            if (testKey1 == "" && testKey2 == "") {
+            if (callerKey == "" && calleeKey == "") {
                 return matchedFound;
             }
 
@@ -571,10 +571,10 @@ namespace VR2
             // side and one for the callee side, wherever they are in the array.
             if (RTPExten != null) {
                 foreach (RTPPBXExten rtpe in RTPExten) {
-                    if (rtpe.Number == testKey1) {
+                    if (rtpe.Number == callerKey) {
                         callerExten = rtpe;
                     }
-                    else if (rtpe.Number == testKey2) {
+                    else if (rtpe.Number == calleeKey) {
                         calleeExten = rtpe;
                     }
                 }
@@ -634,7 +634,7 @@ namespace VR2
                     // Fallback match: the first TAPI record whose caller or called text contains
                     // the caller-side key. The key is a substring test, so "10" also matches
                     // "1001".
-                    if (!foundDone && (testKey1.Length > 0)) {
+                    if (!foundDone && (callerKey.Length > 0)) {
                         foreach (TAPICDR cdr in TapiCalls) {
                             if (doRound == 0 && cdr.CallDone == true) {
                                 // only want uncompleted calls in the first round
@@ -645,13 +645,13 @@ namespace VR2
                             TimeSpan spanConn = DateTime.Now - cdr.CallConnectedTime;
                             TimeSpan spanInit = DateTime.Now - cdr.CallStartTime;
                         
-                            if (cdr.CallerID.Contains(testKey1) ||
-                                cdr.CalledID.Contains(testKey1)) {
+                            if (cdr.CallerID.Contains(callerKey) ||
+                                cdr.CalledID.Contains(callerKey)) {
                                 // The capture UniqueID is bound to this TAPI record. Later events
                                 // of the same call then hit the exact match above.
                                 cdr.UniqueID = UniqueID;
 
-                                if (cdr.CallerID.Contains(testKey1)) {
+                                if (cdr.CallerID.Contains(callerKey)) {
                                     // When the key is a configured RTP extension, the ID becomes
                                     // "Name<sip:Number@IPAddr>". It is also written back into the
                                     // TAPI record, so later lookups see the full address.
@@ -671,7 +671,7 @@ namespace VR2
                                     CallerID = cdr.CallerID;
                                 }
 
-                                if (cdr.CalledID.Contains(testKey1)) {
+                                if (cdr.CalledID.Contains(callerKey)) {
                                     if (callerExten != null) {
                                         CalleeID = callerExten.Name + "<sip:" +
                                             callerExten.Number + "@" +
@@ -708,7 +708,7 @@ namespace VR2
 
                     // This is the same fallback for the callee-side key. It uses the callee RTP
                     // extension for the rewritten address.
-                    if (!foundDone && (testKey2.Length > 0)) {
+                    if (!foundDone && (calleeKey.Length > 0)) {
                         foreach (TAPICDR cdr in TapiCalls) {
                             if (doRound == 0 && cdr.CallDone == true) {
                                 // only want uncompleted calls in the first round
@@ -718,11 +718,11 @@ namespace VR2
                             TimeSpan spanConn = DateTime.Now - cdr.CallConnectedTime;
                             TimeSpan spanInit = DateTime.Now - cdr.CallStartTime;
                         
-                            if (cdr.CallerID.Contains(testKey2) ||
-                                cdr.CalledID.Contains(testKey2)) {
+                            if (cdr.CallerID.Contains(calleeKey) ||
+                                cdr.CalledID.Contains(calleeKey)) {
                                 cdr.UniqueID = UniqueID;
 
-                                if (cdr.CallerID.Contains(testKey2)) {
+                                if (cdr.CallerID.Contains(calleeKey)) {
                                     if (calleeExten != null) {
                                         CallerID = calleeExten.Name + "<sip:" +
                                             calleeExten.Number + "@" +
@@ -739,7 +739,7 @@ namespace VR2
                                     CallerID = cdr.CallerID;
                                 }
 
-                                if (cdr.CalledID.Contains(testKey2)) {
+                                if (cdr.CalledID.Contains(calleeKey)) {
                                     if (calleeExten != null) {
                                         CalleeID = calleeExten.Name + "<sip:" +
                                             calleeExten.Number + "@" +
@@ -901,9 +901,9 @@ namespace VR2
         /// <summary>
         /// This sends the per-call notices: email, external script, then HTTP upload. Each runs
         /// only when configured, and each has its own try/catch so one failing does not stop the
-        /// next. When wt is 1, each waits for its files with up to three 2-second pauses.
+        /// next. When waitForFiles is 1, each waits for its files with up to three 2-second pauses.
         /// </summary>
-        public void SendEmailRecordingNotify(VR2Channel chan, int wt)
+        public void SendEmailRecordingNotify(VR2Channel chan, int waitForFiles)
         {
             VRAPIEnv.Log(4, "Notification URI:[" + this.NotifyXMLServiceURI + "] Notification Script:[" + this.NotifyRecordingScript + "]");
 
@@ -930,7 +930,7 @@ namespace VR2
                         mailobj.Bcc.Add(bcc);
                     }
 
-                    if (wt == 1) {
+                    if (waitForFiles == 1) {
                         for (int x = 0; (!System.IO.File.Exists(chan.AudioFile)) && x < 3; x++) {
                             System.Threading.Thread.Sleep(2000);
                         }
@@ -956,7 +956,7 @@ namespace VR2
             }
 
             if (this.NotifyRecordingScript.Length > 0) {
-                if (wt == 1) {
+                if (waitForFiles == 1) {
                     for (int x = 0; (!System.IO.File.Exists(chan.AudioFile)) && x < 3; x++) {
                         System.Threading.Thread.Sleep(2000);
                     }
@@ -985,7 +985,7 @@ namespace VR2
                         xmlFilePath = chan.AudioFile + ".xml";
                     }
 
-                    if (wt == 1) {
+                    if (waitForFiles == 1) {
                         for (int x = 0; (!System.IO.File.Exists(xmlFilePath)) && x < 3; x++) {
                             System.Threading.Thread.Sleep(2000);
                         }
@@ -1090,7 +1090,7 @@ namespace VR2
             }
 
             if (this.NotifyXMLServiceURI.Length > 0) {
-                if (wt == 1) {
+                if (waitForFiles == 1) {
                     for (int x = 0; (!System.IO.File.Exists(chan.AudioFile)) && x < 3; x++) {
                         System.Threading.Thread.Sleep(2000);
                     }
@@ -1120,7 +1120,7 @@ namespace VR2
                     TimeSpan span = chan.EndTime - chan.ConnectTime;
                     int duration = (int)span.TotalSeconds;
 
-                    if (wt == 1) {
+                    if (waitForFiles == 1) {
                         for (int x = 0; (!System.IO.File.Exists(xmlFilePath)) && x < 3; x++) {
                             System.Threading.Thread.Sleep(2000);
                         }
@@ -1295,8 +1295,8 @@ namespace VR2
                             if (chan.Reason != 401 && chan.Reason != 407 && chan.AudioFile.Length > 0 && System.IO.File.Exists(chan.AudioFile)) {
                                 
                                 // Notification runs before conversion is queued, so it sees the
-                                // original audio path. wt 1 lets it wait up to 6 s per file for
-                                // the audio and XML to appear.
+                                // original audio path. waitForFiles 1 lets it wait up to 6 s per
+                                // file for the audio and XML to appear.
                                 SendEmailRecordingNotify(chan, 1);
                                 
                                 FileInfo wavFile = new FileInfo(chan.AudioFile);
@@ -2288,11 +2288,11 @@ namespace VR2
                 tmpNode = root.SelectSingleNode("//VoiceRecorder/VoIP/RecordPauseOption");
 
                 if (tmpNode != null) {
-                    string s1 = tmpNode.InnerText.Trim();
+                    string s = tmpNode.InnerText.Trim();
 
-                    if (s1.Length > 0) {
+                    if (s.Length > 0) {
                         try {
-                            RecordPauseOpt = Convert.ToInt32(s1);
+                            RecordPauseOpt = Convert.ToInt32(s);
                         }
                         catch (System.Exception ex2) {
                             VRAPIEnv.Log(1, ex2.ToString());
@@ -2543,9 +2543,9 @@ namespace VR2
                 // Correction and channel bookkeeping run only for VRType 0. Other types only
                 // forward to m_pCallOffered1.
                 if (MainObj != null && MainObj.VRType == 0) {
-                    bool found1, found2;
+                    bool tapiFound, samsungFound;
 
-                    found1 = MainObj.CorrectTAPICallInfo(0, ChanIndex, 
+                    tapiFound = MainObj.CorrectTAPICallInfo(0, ChanIndex, 
                         ref CallerIP, 
                         ref CallerID, 
                         ref CalleeIP, 
@@ -2555,7 +2555,7 @@ namespace VR2
                     
                     // TAPI correction runs first and the Samsung CDR pass runs on its result. A
                     // Samsung match therefore has the final say.
-                    found2 = MainObj.CorrectSamsungCDRCallInfo(0, ChanIndex, 
+                    samsungFound = MainObj.CorrectSamsungCDRCallInfo(0, ChanIndex, 
                         ref CallerIP, 
                         ref CallerID, 
                         ref CalleeIP, 
@@ -2563,7 +2563,7 @@ namespace VR2
                         UniqueID,
                         ref CallDir);
 
-                    if (found1 || found2) {
+                    if (tapiFound || samsungFound) {
                         // Types 0, 1 and 2 carry the corrected caller, callee and direction back
                         // to the capture layer.
                         VRAPIEnv.SetChannelType(ChanIndex, 0, CallerID, System.IntPtr.Zero);
@@ -2642,9 +2642,9 @@ namespace VR2
         {
             try {
                 if (MainObj != null && MainObj.VRType == 0) {
-                    bool found1, found2;
+                    bool tapiFound, samsungFound;
 
-                    found1 = MainObj.CorrectTAPICallInfo(1, ChanIndex,
+                    tapiFound = MainObj.CorrectTAPICallInfo(1, ChanIndex,
                         ref CallerIP, 
                         ref CallerID, 
                         ref CalleeIP, 
@@ -2652,7 +2652,7 @@ namespace VR2
                         UniqueID,
                         ref CallDir);
 
-                    found2 = MainObj.CorrectSamsungCDRCallInfo(0, ChanIndex,
+                    samsungFound = MainObj.CorrectSamsungCDRCallInfo(0, ChanIndex,
                         ref CallerIP, 
                         ref CallerID, 
                         ref CalleeIP, 
@@ -2660,7 +2660,7 @@ namespace VR2
                         UniqueID,
                         ref CallDir);
                         
-                    if (found1 || found2) {
+                    if (tapiFound || samsungFound) {
                         VRAPIEnv.SetChannelType(ChanIndex, 0, CallerID, System.IntPtr.Zero);
                         VRAPIEnv.SetChannelType(ChanIndex, 1, CalleeID, System.IntPtr.Zero);
                         VRAPIEnv.SetChannelType(ChanIndex, 2, CallDir.ToString(), System.IntPtr.Zero);
@@ -2739,9 +2739,9 @@ namespace VR2
             // Unlike the other callbacks, this correction block has no try/catch. An exception
             // thrown by either correction goes back to the caller of the callback.
             if (MainObj != null && MainObj.VRType == 0) {
-                bool found1, found2;
+                bool tapiFound, samsungFound;
 
-                found1 = MainObj.CorrectTAPICallInfo(2, ChanIndex,
+                tapiFound = MainObj.CorrectTAPICallInfo(2, ChanIndex,
                     ref CallerIP,
                     ref CallerID, 
                     ref CalleeIP, 
@@ -2749,7 +2749,7 @@ namespace VR2
                     UniqueID,
                     ref CallDir);
 
-                found2 = MainObj.CorrectSamsungCDRCallInfo(0, ChanIndex,
+                samsungFound = MainObj.CorrectSamsungCDRCallInfo(0, ChanIndex,
                     ref CallerIP,
                     ref CallerID, 
                     ref CalleeIP, 
@@ -2757,7 +2757,7 @@ namespace VR2
                     UniqueID,
                     ref CallDir);
 
-                if (found1 || found2) {
+                if (tapiFound || samsungFound) {
                     VRAPIEnv.SetChannelType(ChanIndex, 0, CallerID, System.IntPtr.Zero);
                     VRAPIEnv.SetChannelType(ChanIndex, 1, CalleeID, System.IntPtr.Zero);
                     VRAPIEnv.SetChannelType(ChanIndex, 2, CallDir.ToString(), System.IntPtr.Zero);
@@ -3067,8 +3067,8 @@ namespace VR2
         }
 
         /// <summary>
-        /// SIP details arrive here keyed by the s1 text. "SIP MESSAGE TEXT", "NEW CALL", "CALL
-        /// CONNECTED" and "CALL IDLE" become events 16 to 19. Any other s1 is ignored.
+        /// SIP details arrive here keyed by infoType. "SIP MESSAGE TEXT", "NEW CALL", "CALL
+        /// CONNECTED" and "CALL IDLE" become events 16 to 19. Any other infoType is ignored.
         /// </summary>
         public static void cbCallSIPInfo(
             int ChanIndex,
@@ -3079,12 +3079,12 @@ namespace VR2
             string UniqueID,
             string RequestURI,
             string ContactAddr,
-            string s1,
-            string s2,
+            string infoType,
+            string infoText,
             string SIPCallID,
             string SIPMsg)
         {
-            if (s1 == "SIP MESSAGE TEXT") {
+            if (infoType == "SIP MESSAGE TEXT") {
                 try {
                     if (MainObj != null && ChanIndex >= 0 && ChanIndex < MainObj.MaxChanNum) {
                         VR2Event evt = new VR2Event();
@@ -3097,7 +3097,7 @@ namespace VR2
                         evt.Params[3] = CalleeID;
                         evt.Params[4] = UniqueID;
                         evt.Params[5] = SIPMsg;
-                        evt.Params[6] = s2;
+                        evt.Params[6] = infoText;
 
                         lock (MainObj) {
                             MainObj.event_queue.Enqueue(evt);
@@ -3108,7 +3108,7 @@ namespace VR2
                     VRAPIEnv.Log(1, e.ToString());
                 }
             }
-            else if (s1 == "NEW CALL") {
+            else if (infoType == "NEW CALL") {
                 try {
                     if (MainObj != null && ChanIndex >= 0 && ChanIndex < MainObj.MaxChanNum) {
                         VR2Event evt = new VR2Event();
@@ -3122,8 +3122,8 @@ namespace VR2
                         evt.Params[4] = UniqueID;
                         evt.Params[5] = RequestURI;
                         evt.Params[6] = ContactAddr;
-                        evt.Params[7] = s1;
-                        evt.Params[8] = s2;
+                        evt.Params[7] = infoType;
+                        evt.Params[8] = infoText;
                         evt.Params[9] = SIPCallID;
                         evt.Params[10] = SIPMsg;
 
@@ -3141,7 +3141,7 @@ namespace VR2
                             // The INVITE text kept here is read later when the call row is saved,
                             // to extract P-Asserted-Identity and the other headers.
                             chan.OrgSIPInvite = SIPMsg;
-                            chan.ExtraSIPHeaders = s2;
+                            chan.ExtraSIPHeaders = infoText;
                             chan.ModTag = true;
                         }
                     }
@@ -3150,7 +3150,7 @@ namespace VR2
                     VRAPIEnv.Log(1, e.ToString());
                 }
             }
-            else if (s1 == "CALL CONNECTED") {
+            else if (infoType == "CALL CONNECTED") {
                 try {
                     if (MainObj != null && ChanIndex >= 0 && ChanIndex < MainObj.MaxChanNum) {
                         VR2Event evt = new VR2Event();
@@ -3164,8 +3164,8 @@ namespace VR2
                         evt.Params[4] = UniqueID;
                         evt.Params[5] = RequestURI;
                         evt.Params[6] = ContactAddr;
-                        evt.Params[7] = s1;
-                        evt.Params[8] = s2;
+                        evt.Params[7] = infoType;
+                        evt.Params[8] = infoText;
                         evt.Params[9] = SIPCallID;
                         evt.Params[10] = SIPMsg;
 
@@ -3182,13 +3182,13 @@ namespace VR2
                             chan.SIPCallID = SIPCallID;
                             chan.OrgSIPResponse = SIPMsg;
 
-                            // s2 is expected to be "callerCodec calleeCodec callerRTP calleeRTP"
+                            // infoText is expected to be "callerCodec calleeCodec callerRTP calleeRTP"
                             // separated by any of ';' ',' '|' or space. A non-numeric codec
                             // throws, and the catch below skips the rest of this update, including
                             // ModTag.
                             char[] delimiterChars = { ';', ',', '|', ' ' };
 
-                            string[] words = s2.Split(delimiterChars);
+                            string[] words = infoText.Split(delimiterChars);
 
                             if (words.Length >= 4) {
                                 chan.CallerAudioCodec = Convert.ToInt32(words[0]);
@@ -3205,7 +3205,7 @@ namespace VR2
                     VRAPIEnv.Log(1, e.ToString());
                 }
             }
-            else if (s1 == "CALL IDLE") {
+            else if (infoType == "CALL IDLE") {
                 try {
                     if (MainObj != null && ChanIndex >= 0 && ChanIndex < MainObj.MaxChanNum) {
                         VR2Event evt = new VR2Event();
@@ -3219,8 +3219,8 @@ namespace VR2
                         evt.Params[4] = UniqueID;
                         evt.Params[5] = RequestURI;
                         evt.Params[6] = ContactAddr;
-                        evt.Params[7] = s1;
-                        evt.Params[8] = s2;
+                        evt.Params[7] = infoType;
+                        evt.Params[8] = infoText;
                         evt.Params[9] = SIPCallID;
                         evt.Params[10] = SIPMsg;
 
@@ -3238,7 +3238,7 @@ namespace VR2
 
                             char[] delimiterChars = { ';', ',', '|', ' ' };
 
-                            string[] words = s2.Split(delimiterChars);
+                            string[] words = infoText.Split(delimiterChars);
 
                             if (words.Length >= 4) {
                                 chan.CallerAudioCodec = Convert.ToInt32(words[0]);
@@ -3380,10 +3380,10 @@ namespace VR2
                 }
                 else {
                     try {
-                        Int16 intBid = Convert.ToInt16(VoIPNIC);
+                        Int16 nicIndex = Convert.ToInt16(VoIPNIC);
 
-                        if (intBid >= 0 && intBid < 32) {
-                            VRAPIEnv.SetNIC(intBid);
+                        if (nicIndex >= 0 && nicIndex < 32) {
+                            VRAPIEnv.SetNIC(nicIndex);
                         }
                     }
                     catch (System.Exception e) {
@@ -4053,13 +4053,13 @@ namespace VR2
 
             try {
                 if (s.Contains("sip:")) {
-                    string sss = GetSIPAddressInfo(1, s); // if it is a sip uri, take out the username
+                    string userPart = GetSIPAddressInfo(1, s); // if it is a sip uri, take out the username
                     char[] trimChars = { '-', ' ', '\'', '"' };
 
-                    sss = sss.Trim(trimChars);
-                    sss = sss.Replace('\'', ' ');
-                    sss = DoIDMapping(sss.Trim());
-                    ss = sss;
+                    userPart = userPart.Trim(trimChars);
+                    userPart = userPart.Replace('\'', ' ');
+                    userPart = DoIDMapping(userPart.Trim());
+                    ss = userPart;
                 }
                 else {
                     ss = DoIDMapping(s);
@@ -4088,13 +4088,13 @@ namespace VR2
 
             try {
                 if (s.Contains("sip:")) {
-                    string sss = GetSIPAddressInfo(0, s); // if it is a sip uri, take out the display name
+                    string displayName = GetSIPAddressInfo(0, s); // if it is a sip uri, take out the display name
                     char[] trimChars = { '-', ' ', '\'', '"' };
 
-                    sss = sss.Trim(trimChars);
-                    sss = sss.Replace('\'', ' ');
-                    sss = DoIDMapping(sss.Trim());
-                    ss = sss;
+                    displayName = displayName.Trim(trimChars);
+                    displayName = displayName.Replace('\'', ' ');
+                    displayName = DoIDMapping(displayName.Trim());
+                    ss = displayName;
                 }
                 else {
                     ss = DoIDMapping(s);
@@ -4573,7 +4573,7 @@ namespace VR2
         /// <summary>
         /// This logs every TAPI record at level 4 after each TAPI call event, to trace matching.
         /// </summary>
-        private void LogoutTapiCalls()
+        private void LogTapiCalls()
         {
             lock (TapiCalls) {
                 foreach (TAPICDR cdr in TapiCalls) {
@@ -4651,7 +4651,7 @@ namespace VR2
                 }
             }
 
-            LogoutTapiCalls();
+            LogTapiCalls();
         }
 
         /// <summary>
@@ -4690,18 +4690,18 @@ namespace VR2
 
                 if (found == false) {
                     TAPICDR cdr = new TAPICDR();
-                    bool foundNresult = false;
+                    bool foundJustEndedInbound = false;
 
                     foreach (TAPICDR tc in TapiCalls) {
                         TimeSpan span = DateTime.Now - tc.CallEndTime;
 
                         if (tc.CallDone && tc.CallerID == args.Call.CallerID &&
                             span.TotalSeconds <= 1 && tc.CallDir == 0) {
-                            foundNresult = true;
+                            foundJustEndedInbound = true;
                         }
                     }
 
-                    if (foundNresult) {
+                    if (foundJustEndedInbound) {
                         cdr.CallerIDName = args.Call.CallerIDName;
                         cdr.CallerID = args.Call.CallerID;
                         cdr.CalledIDName = args.Call.CalledIDName;
@@ -4729,7 +4729,7 @@ namespace VR2
                 }
             }
 
-            LogoutTapiCalls();
+            LogTapiCalls();
         }
 
         /// <summary>
@@ -4859,7 +4859,7 @@ namespace VR2
                 }
             }
 
-            LogoutTapiCalls();
+            LogTapiCalls();
         }
 
         /// <summary>
@@ -4948,7 +4948,7 @@ namespace VR2
                 }
             }
 
-            LogoutTapiCalls();
+            LogTapiCalls();
         }
 
         /// <summary>

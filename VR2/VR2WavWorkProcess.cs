@@ -107,12 +107,12 @@ namespace VR2
             System.IO.FileInfo fi = new FileInfo(sFileName);
 
             string fileExtention = fi.Extension;
-            string fileOne = fi.Name;
+            string nameWithExt = fi.Name;
             string fileOnlyName = "";
 
-            for (int ii = 0; ii < fileOne.Length - fileExtention.Length; ii++)
+            for (int ii = 0; ii < nameWithExt.Length - fileExtention.Length; ii++)
             {
-                fileOnlyName = fileOnlyName + fileOne[ii];
+                fileOnlyName = fileOnlyName + nameWithExt[ii];
 
             }
           
@@ -139,7 +139,7 @@ namespace VR2
 
 
             VR2WavProcessWrap pw;
-            Queue<VR2WavProcessWrap> pw2 = new Queue<VR2WavProcessWrap>();
+            Queue<VR2WavProcessWrap> pendingJobs = new Queue<VR2WavProcessWrap>();
             VR2WavWorkProcess wp = (VR2WavWorkProcess)obj;
             while (!wp.isExiting)
             {
@@ -147,18 +147,18 @@ namespace VR2
                 {
                     while (wp.fnList.Count > 0)
                     {
-                        pw2.Enqueue(wp.fnList.Dequeue());
+                        pendingJobs.Enqueue(wp.fnList.Dequeue());
                     }
                 }
 
-                if (pw2.Count == 0)
+                if (pendingJobs.Count == 0)
                 {
                     Thread.Sleep(500);
                     continue;
                 }
-                while (pw2.Count > 0)
+                while (pendingJobs.Count > 0)
                 {
-                    pw = pw2.Dequeue();
+                    pw = pendingJobs.Dequeue();
                     try
                     {
 
@@ -238,9 +238,9 @@ namespace VR2
 
                             try
                             {
-                                Process ffmpeg_Process = Process.Start(psInfo);
-                                ffmpeg_Process.WaitForExit();
-                                ffmpeg_Process.Dispose();
+                                Process convertProcess = Process.Start(psInfo);
+                                convertProcess.WaitForExit();
+                                convertProcess.Dispose();
 
                             }
                             catch (Exception e)
@@ -267,24 +267,24 @@ namespace VR2
                         {
                             if (pw.type == 0 && dstfn.Contains(".wav"))
                             {
-                                string mzpfn = dstfn.Replace(".wav", ".wzp");
-                                GTAPIASM.GTEncode.FileEncode(dstfn, mzpfn);
+                                string encodedfn = dstfn.Replace(".wav", ".wzp");
+                                GTAPIASM.GTEncode.FileEncode(dstfn, encodedfn);
                                 File.Delete(dstfn);
-                                dstfn = mzpfn;
+                                dstfn = encodedfn;
                             }
                             else if (pw.type == 1 && dstfn.Contains(".mp3"))
                             {
-                                string mzpfn = dstfn.Replace(".mp3", ".mzp");
-                                GTAPIASM.GTEncode.FileEncode(dstfn, mzpfn);
+                                string encodedfn = dstfn.Replace(".mp3", ".mzp");
+                                GTAPIASM.GTEncode.FileEncode(dstfn, encodedfn);
                                 File.Delete(dstfn);
-                                dstfn = mzpfn;
+                                dstfn = encodedfn;
                             }
                             else if (pw.type == 2)
                             {
-                                string mzpfn = dstfn.Replace(".wav", ".wzp");
-                                GTAPIASM.GTEncode.FileEncode(dstfn, mzpfn);
+                                string encodedfn = dstfn.Replace(".wav", ".wzp");
+                                GTAPIASM.GTEncode.FileEncode(dstfn, encodedfn);
                                 File.Delete(dstfn);
-                                dstfn = mzpfn;
+                                dstfn = encodedfn;
                             }
                         }
 
